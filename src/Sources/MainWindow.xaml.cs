@@ -201,7 +201,7 @@ public partial class MainWindow : Window
             if (client!=null)
                 entries=await client.Http.GetFromJsonAsync<FileEntry[]>("/api/list/"+Uri.EscapeDataString(currentShare.Id)+"?path="+Uri.EscapeDataString(path),timeout.Token)??[];
             else
-                entries=await Task.Run(()=>ReadLocal(currentShare.Id,path,timeout.Token),timeout.Token);
+                entries=await Task.Run(()=>Store.List(currentShare.Id,path,timeout.Token),timeout.Token);
             rows=entries.Select(f=>new FileRow(f.Name,f.IsDirectory?"Папка":FormatSize(f.Size),f.IsDirectory,f)).ToList();
         }
         if (version != loadVersion || closing) return;
@@ -226,24 +226,6 @@ public partial class MainWindow : Window
         catch (Exception e) { if (version == loadVersion && !closing) { EmptyTitle.Text="Папка недоступна"; EmptyText.Text="Устройство отключилось или доступ к папке закрыт. Нажмите «Обновить» или «Назад».";StatusText.Text = e is OperationCanceledException ? "Время ожидания истекло" : e.Message; } return; }
         }
         finally { if (ReferenceEquals(listing, timeout)) listing = null; }
-    }
-
-    private FileEntry[] ReadLocal(string id, string path, CancellationToken token)
-    {
-        var (absolute, expires) = Store.Resolve(id, path);
-        var rows = new List<FileEntry>();
-        foreach (var entry in new DirectoryInfo(absolute).EnumerateFileSystemInfos())
-        {
-            token.ThrowIfCancellationRequested(); expires.ThrowIfCancellationRequested();
-            if (rows.Count >= 25000) throw new IOException("В папке слишком много файлов.");
-            try
-            {
-                if ((entry.Attributes & FileAttributes.ReparsePoint) != 0) continue;
-                rows.Add(new(entry.Name, entry is DirectoryInfo, (entry as FileInfo)?.Length ?? 0, entry.LastWriteTimeUtc));
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        }
-        return rows.OrderByDescending(f => f.IsDirectory).ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 
     private void ClearFiles() { allFiles.Clear(); FileList.ItemsSource = null; EmptyState.Visibility = Visibility.Visible; DownloadButton.IsEnabled = false; }
