@@ -37,7 +37,7 @@ public sealed class ShareStore
 
     public SharedFolder Add(string folder)
     {
-        var full = Path.GetFullPath(folder);
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
         if (!Directory.Exists(full)) throw new DirectoryNotFoundException("Папка не найдена: " + full);
         lock (gate)
         {
