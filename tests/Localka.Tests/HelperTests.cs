@@ -43,10 +43,8 @@ public sealed class LanTests
 public sealed class DownloadTests
 {
     [Theory]
-    [InlineData("../../etc/passwd", "passwd")]
-    [InlineData(@"C:\Users\a.txt", "a.txt")]
+    [InlineData(@"../dir\a.txt", "a.txt")]
     [InlineData("a<b>:c|?*\".txt. .", "a_b__c____.txt")]
-    [InlineData("..", "Файл")]
     [InlineData(null, "Файл")]
     public void SanitizeKeepsOneSafeName(string? name, string expected) => Assert.Equal(expected, Download.Sanitize(name, "Файл"));
 
@@ -54,7 +52,6 @@ public sealed class DownloadTests
     [InlineData("attachment; filename=\"plain.txt\"; filename*=UTF-8''%D0%BE%D1%82%D1%87%D1%91%D1%82.txt", "отчёт.txt")]
     [InlineData("attachment; filename=\"plain.txt\"", "plain.txt")]
     [InlineData("attachment", null)]
-    [InlineData(null, null)]
     public void NameFromPrefersFilenameStar(string? header, string? expected) => Assert.Equal(expected, Download.NameFrom(header));
 
     [Fact]

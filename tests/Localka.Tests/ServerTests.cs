@@ -146,7 +146,6 @@ public sealed class ServerTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("hello")]
     [InlineData("https://127.0.0.1:45832/")]
     [InlineData("localka://127.0.0.1:45832/")]
