@@ -26,7 +26,11 @@ public sealed class AccessControl
     /// <summary>Asks the owner; null refuses every request.</summary>
     public Func<PairPrompt, CancellationToken, Task<bool>>? ConfirmAsync { get; set; }
 
-    public List<Session> All() { lock (gate) return sessions.Values.Select(s => s.Session).Where(s => s.Expires > DateTime.UtcNow).ToList(); }
+    public List<Session> All()
+    {
+        EndExpired();
+        lock (gate) return sessions.Values.Select(s => s.Session).ToList();
+    }
 
     public void Revoke(string id) => End(s => s.Id == id);
 
@@ -44,9 +48,11 @@ public sealed class AccessControl
     /// <summary>The live session of a bearer token and the token that ends it, else null.</summary>
     internal (Session Session, CancellationToken Ends)? Find(string token)
     {
-        End(s => s.Expires <= DateTime.UtcNow);
+        EndExpired();
         lock (gate) return sessions.TryGetValue(token, out var found) ? (found.Session, found.Ends.Token) : null;
     }
+
+    private void EndExpired() => End(s => s.Expires <= DateTime.UtcNow);
 
     private void End(Func<Session, bool> which)
     {
@@ -147,7 +153,7 @@ public sealed class FileServer(string? folder) : IAsyncDisposable
             if (SessionOf(context) is not { } session) return Results.Unauthorized();
             using var ends = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, session.Ends);
             try { return Results.Ok(store.List(id, path ?? "", ends.Token)); }
-            catch (Exception e) when (e is KeyNotFoundException or UnauthorizedAccessException or IOException) { return Results.NotFound(); }
+            catch (Exception e) when (NotFound(e)) { return Results.NotFound(); }
         });
         app.MapGet("/api/file/{id}", (HttpContext context, string id, string? path) => SendFileAsync(context, store, id, path ?? ""));
         await app.StartAsync();
@@ -177,7 +183,7 @@ public sealed class FileServer(string? folder) : IAsyncDisposable
             (var absolute, expires) = store.Resolve(id, path);
             stream = new FileStream(absolute, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 65536, true);
         }
-        catch (Exception e) when (e is KeyNotFoundException or UnauthorizedAccessException or IOException)
+        catch (Exception e) when (NotFound(e))
         {
             context.Response.StatusCode = StatusCodes.Status404NotFound;
             return;
@@ -193,6 +199,9 @@ public sealed class FileServer(string? folder) : IAsyncDisposable
             catch (OperationCanceledException) { context.Abort(); } // revoked, share removed or the other side left
         }
     }
+
+    /// <summary>An unknown share, a path outside it or a missing file: answered 404.</summary>
+    private static bool NotFound(Exception e) => e is KeyNotFoundException or UnauthorizedAccessException or IOException;
 
     private (Session Session, CancellationToken Ends)? SessionOf(HttpContext context)
     {

@@ -28,7 +28,6 @@ public sealed class ShareStore
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
         {
-            folders.Clear();
             LoadWarning = "Не удалось прочитать список общих папок (" + e.Message + "). Добавьте папки заново.";
         }
     }
