@@ -44,7 +44,8 @@ public sealed class ShareStore
             if (existing != null) return existing;
             var name = new DirectoryInfo(full).Name;
             var added = Put(new SharedFolder(Guid.NewGuid().ToString("N")[..12], name, full));
-            Save();
+            try { Save(); }
+            catch { folders.Remove(added); tokens.Remove(added.Id); throw; } // not saved: not shared
             return added;
         }
     }

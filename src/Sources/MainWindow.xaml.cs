@@ -50,6 +50,7 @@ public partial class MainWindow : Window
         Server.Access.ConfirmAsync=async(prompt,token)=>await Dispatcher.InvokeAsync(()=>
             {
                 if (closing || token.IsCancellationRequested) return false;
+                if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal; // a minimized owner hides its dialog
                 return PairWindow.Incoming(this, prompt, token).ShowDialog()==true;
             });
         timer.Tick += (_, _) => RefreshDevices();

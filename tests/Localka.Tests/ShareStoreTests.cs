@@ -26,6 +26,11 @@ public sealed class ShareStoreTests : IDisposable
         Assert.Empty(new ShareStore(file).All());
         Assert.Throws<KeyNotFoundException>(() => store.Resolve(added.Id, ""));
         Assert.Throws<DirectoryNotFoundException>(() => store.Add(temp.Combine("нет такой")));
+
+        File.WriteAllText(temp.Combine("file"), ""); // a data folder that can't be made: the share is not kept
+        var unsaved = new ShareStore(temp.Combine("file", "shares.json"));
+        Assert.ThrowsAny<IOException>(() => unsaved.Add(temp.Combine("Фото")));
+        Assert.Empty(unsaved.All());
     }
 
     [Fact]
