@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            try { await Server.StartAsync(Store, 45832); }
+            try { await Server.StartAsync(Store, Lan.DefaultPort); }
             catch (IOException) { await Server.StopAsync(); await Server.StartAsync(Store, 0); }
             if (closing) return;
             Addresses = string.Join("\n", Lan.Interfaces().Select(a => $"{a.Address}:{Server.Port}").Distinct());
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
                 ScanStatus.Text = $"Проверено {p.Checked} из {p.Total} адресов · найдено {p.Found}");
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             timeout.CancelAfter(TimeSpan.FromMinutes(2));
-            var found = await Task.Run(() => NetworkScanner.ScanAsync(Server.Id, 45832, progress, timeout.Token), timeout.Token);
+            var found = await Task.Run(() => NetworkScanner.ScanAsync(Server.Id, Lan.DefaultPort, progress, timeout.Token), timeout.Token);
             if (closing) return;
             var added = 0;
             foreach (var device in found)
@@ -553,8 +553,8 @@ public partial class MainWindow : Window
         allFiles = folders.Select(s => new FileRow(s.Name, "Общая папка", true, s)).ToList();
         allFiles.Add(new FileRow("Смета ремонта.xlsx", FormatSize(284160), false, new FileEntry("Смета ремонта.xlsx", false, 284160, DateTime.UtcNow)));
         allFiles.Add(new FileRow("Резервная копия.zip", FormatSize(1932735283), false, new FileEntry("Резервная копия.zip", false, 1932735283, DateTime.UtcNow)));
-        var home = new Device("a", "Домашний компьютер", "192.168.1.24", 45832, DateTime.UtcNow);
-        var laptop = new Device("b", "Ноутбук", "192.168.1.31", 45832, DateTime.UtcNow);
+        var home = new Device("a", "Домашний компьютер", "192.168.1.24", Lan.DefaultPort, DateTime.UtcNow);
+        var laptop = new Device("b", "Ноутбук", "192.168.1.31", Lan.DefaultPort, DateTime.UtcNow);
         DeviceList.ItemsSource = new[] { new DeviceRow("self", "Этот компьютер", "Мои общие папки", null, false), new DeviceRow("a", "Домашний компьютер", "● Подключено", home, false), new DeviceRow("b", "Ноутбук", "В сети · запросить доступ", laptop, false) };
         DeviceList.SelectedIndex = 1;
         updating = false;
