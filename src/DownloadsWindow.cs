@@ -45,8 +45,8 @@ public sealed class DownloadsWindow : ModernDialog
             """);
         list.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {
-            if (e.OriginalSource is not Button { Tag: TransferRow row }) return;
-            if (Equals(((Button)e.OriginalSource).Content, "Отменить")) row.Cancel.Cancel();
+            if (e.OriginalSource is not Button { Tag: TransferRow row } button) return;
+            if (Equals(button.Content, "Отменить")) row.Cancel.Cancel();
             else SettingsWindow.Reveal(row.Destination);
         }));
         var scroll = new ScrollViewer { Content = list, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

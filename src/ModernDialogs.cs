@@ -121,7 +121,7 @@ public class ModernDialog : Window
             var icon = Glyph(glyph);
             if (primary)
             {
-                icon.Foreground = System.Windows.Media.Brushes.White;
+                icon.Foreground = Brushes.White;
             }
             var label = new TextBlock
             {
@@ -130,7 +130,7 @@ public class ModernDialog : Window
             };
             if (primary)
             {
-                label.Foreground = System.Windows.Media.Brushes.White;
+                label.Foreground = Brushes.White;
             }
             panel.Children.Add(icon);
             panel.Children.Add(label);
@@ -315,7 +315,7 @@ public sealed class InviteCodeWindow : ModernDialog
         var field = new TextBox
         {
             Text = code, IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
-            MinHeight = 96, FontFamily = new System.Windows.Media.FontFamily("Consolas"),
+            MinHeight = 96, FontFamily = new FontFamily("Consolas"),
             FontSize = 13, VerticalContentAlignment = VerticalAlignment.Top,
         };
         panel.Children.Add(field);
@@ -375,7 +375,7 @@ public sealed class PairWindow : ModernDialog
             Margin = new Thickness(0, 8, 0, 20),
             Child = new TextBlock
             {
-                Text = prompt.Code, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 32,
+                Text = prompt.Code, FontFamily = new FontFamily("Consolas"), FontSize = 32,
                 FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center,
             },
         };

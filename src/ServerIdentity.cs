@@ -75,12 +75,12 @@ public static class ServerIdentity
             CngPropertyOptions.None));
         var rsa = new RSACng(CngKey.Create(CngAlgorithm.Rsa, keyName, parameters));
         var request = new CertificateRequest("CN=Localka", rsa,
-            System.Security.Cryptography.HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(
             X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
-            [new System.Security.Cryptography.Oid("1.3.6.1.5.5.7.3.1")], true));
+            [new Oid("1.3.6.1.5.5.7.3.1")], true));
         var certificate = request.CreateSelfSigned(
             DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(5));
 

@@ -85,8 +85,7 @@ public sealed class SettingsWindow : ModernDialog
         internet.Children.Add(Text("Доступ из интернета", 22));
         internet.Children.Add(Banner("Пока переключатель выключен, Локалка отвечает только компьютерам из вашей локальной сети. Включайте доступ, только если понимаете, что делаете.", glyph: "\uE7BA"));
         internet.Children.Add(Text("Включённый доступ сам по себе ничего не открывает: подключиться сможет лишь тот, кому вы отправили код приглашения. Каждое подключение всё так же подтверждается вами и сверяется по коду.", 13, true));
-        var allow = new CheckBox { Content = "Разрешить подключения из интернета", IsChecked = main.Settings.AllowInternet };
-        internetToggle = allow;
+        internetToggle = new CheckBox { Content = "Разрешить подключения из интернета", IsChecked = main.Settings.AllowInternet };
         internetToggle.Click += (_, _) =>
         {
             main.Settings.AllowInternet = internetToggle.IsChecked == true;
@@ -156,8 +155,7 @@ public sealed class SettingsWindow : ModernDialog
         {
             var (invite, code) = main.Server.CreateInvite("Приглашение", publicAddress.Text, TimeSpan.FromHours(24), 3);
             RefreshInvites();
-            var window = new InviteCodeWindow(this, code, invite);
-            window.ShowDialog();
+            new InviteCodeWindow(this, code, invite).ShowDialog();
         }
         catch (Exception error)
         {
