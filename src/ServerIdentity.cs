@@ -7,7 +7,7 @@ using System.Text;
 namespace Localka;
 
 /// <summary>
-/// The proxy's long-lived TLS identity: a self-signed certificate whose private key stays in the
+/// The file server's long-lived TLS identity: a self-signed certificate whose private key stays in the
 /// user's CNG key store, so paired devices can recognise the same server across restarts.
 /// </summary>
 public static class ServerIdentity
